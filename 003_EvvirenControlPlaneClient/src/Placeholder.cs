@@ -1,0 +1,5 @@
+namespace Evviren.ControlPlane.Client;
+
+public class Placeholder
+{
+}

@@ -1,0 +1,41 @@
+using System.Text.Json;
+using Evviren.Node.Installations;
+
+namespace Evviren.Node.Contracts;
+
+public sealed record NodePackageRequest
+{
+    /// <summary>
+    /// Both request and result default to the same protocol string, so a handler can reject
+    /// messages whose version it does not recognize.
+    /// </summary>
+    public string Protocol { get; init; } = "evviren.node-package.v1";
+
+    public required string Command { get; init; }
+
+    public required string InstallationId { get; init; }
+
+    public required NodePackageLayout Layout { get; init; }
+
+    public NodePackageReference? ComponentPackage { get; init; }
+
+    public NodePackageExecutionOptions Options { get; init; } = new();
+
+    /// <summary>
+    /// Left null when the command takes no parameters; handlers must tolerate its absence.
+    /// </summary>
+    public JsonElement? Parameters { get; init; }
+}
+
+public sealed record NodePackageResult
+{
+    public string Protocol { get; init; } = "evviren.node-package.v1";
+
+    public bool Success { get; init; }
+
+    public string? ErrorMessage { get; init; }
+
+    public InstalledComponentManifest? Manifest { get; init; }
+
+    public bool RemoveInstallation { get; init; }
+}
