@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using Evviren.Common;
 
 namespace Evviren.Node.Abstractions.Installations
 {
@@ -32,19 +33,7 @@ namespace Evviren.Node.Abstractions.Installations
         public string GetVersionPath(string releaseId)
         {
             // A null releaseId throws in the sanitizer.
-            return Path.Combine(VersionsPath, SanitizeFileName(releaseId));
-        }
-
-        private static string SanitizeFileName(string value)
-        {
-            var invalid = Path.GetInvalidFileNameChars();
-            // Invalid characters depend on the platform; "1.2/3" becomes "1.2_3" everywhere.
-            // Trimming drops edge spaces.
-            var safe = new string(value.Select(ch => invalid.Contains(ch) ? '_' : ch).ToArray()).Trim();
-
-            // An empty or all-blank result becomes "_", so the version folder never collapses to
-            // VersionsPath itself.
-            return string.IsNullOrWhiteSpace(safe) ? "_" : safe;
+            return Path.Combine(VersionsPath, Sanitizer.FileName(releaseId));
         }
     }
 }

@@ -1,5 +1,3 @@
-using Evviren.Common.Json;
-using Evviren.Common.Packages;
 using Evviren.Node.Configuration;
 
 namespace Evviren.Node.Components;

@@ -1,5 +1,3 @@
-using Evviren.Common.Json;
-
 namespace Evviren.Node.Configuration;
 
 /// <summary>

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Evviren.Common.Json;
 using Evviren.Node.Contracts;
 
 namespace Evviren.Node.Queue;

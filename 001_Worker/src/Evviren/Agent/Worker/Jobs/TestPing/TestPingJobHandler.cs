@@ -1,5 +1,3 @@
-using Evviren.Agent.Worker.Contract;
-
 namespace Evviren.Agent.Worker.Jobs.TestPing;
 
 /// <summary>
