@@ -6,11 +6,10 @@ namespace Evviren.Node.Serialization;
 public static class SerializerOptions
 {
     /// <summary>
-    /// camelCase names, case-insensitive reads, enums by name, indented for files people read.
+    /// camelCase names, case-insensitive reads, enums by name; compact, so one value is one line.
     /// </summary>
     public static JsonSerializerOptions Default { get; } = new(JsonSerializerDefaults.Web)
     {
-        WriteIndented = true,
         Converters = { new JsonStringEnumConverter() }
     };
 }
