@@ -31,7 +31,7 @@ public static class SqlChunkLoop
             if (chunkIndex >= options.MaxChunks)
             {
                 throw new InvalidOperationException(
-                    $"SQL loop '{options.Name}' reached its limit of {options.MaxChunks} runs with more to come.");
+                    $"SQL loop '{options.Name}' reached {options.LimitName} ({options.MaxChunks} runs) with more to come.");
             }
 
             var parameters = new Dictionary<string, object?>

@@ -4,7 +4,8 @@ namespace Evviren.Agent.Worker.Jobs.Sql;
 
 /// <summary>
 /// One looped statement: where it runs, its run id and chunk size, the limit on runs, and the SQL
-/// parameter names each run binds. Name labels the loop in log lines and errors.
+/// parameter names each run binds. Name labels the loop in log lines and errors, LimitName the
+/// setting that MaxChunks comes from.
 /// </summary>
 public sealed record SqlChunkLoopOptions(
     string Name,
@@ -19,4 +20,5 @@ public sealed record SqlChunkLoopOptions(
     string CursorParameterName = "Cursor",
     string ChunkSizeParameterName = "ChunkSize",
     string ChunkIndexParameterName = "ChunkIndex",
-    string RunIdParameterName = "RunId");
+    string RunIdParameterName = "RunId",
+    string LimitName = "MaxChunks");

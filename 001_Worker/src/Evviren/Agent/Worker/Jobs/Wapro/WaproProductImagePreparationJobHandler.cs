@@ -41,7 +41,8 @@ public sealed class WaproProductImagePreparationJobHandler : IAgentJobHandler
             payload.CommandTimeoutSeconds,
             runId,
             payload.ChunkSize,
-            payload.MaxIterations);
+            payload.MaxIterations,
+            LimitName: "MaxIterations");
 
         var sourceIndex = SqlChunkLoop.Deserialize<WaproProductImagePreparationSourceIndexResult>(
             await SqlChunkLoop.ExecuteDocument(
