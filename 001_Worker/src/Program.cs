@@ -9,6 +9,7 @@ using Evviren.Agent.Worker.Jobs.TestPing;
 using Evviren.Agent.Worker.Jobs.Wapro;
 using Evviren.Agent.Worker.TransientCommands;
 using Evviren.Node.Abstractions.Installations;
+using Microsoft.Extensions.Hosting.WindowsServices;
 using Microsoft.Extensions.Options;
 
 internal class Program
