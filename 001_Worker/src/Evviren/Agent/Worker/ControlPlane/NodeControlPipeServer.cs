@@ -36,29 +36,55 @@ public sealed class NodeControlPipeServer : BackgroundService
     {
         Logger.LogInformation("Serving node control requests on pipe {PipeName}.", PipeName);
 
+        // The next instance is created before a connection is served and closed, so the pipe never
+        // goes without a listener and a client connecting right after an answer is not reset.
+        var waiting = CreateInstance();
+
         while (!stoppingToken.IsCancellationRequested)
         {
+            NamedPipeServerStream? connected = null;
+
             try
             {
-                await using var pipe = new NamedPipeServerStream(
-                    PipeName,
-                    PipeDirection.InOut,
-                    1,
-                    PipeTransmissionMode.Byte,
-                    PipeOptions.Asynchronous);
-
-                await pipe.WaitForConnectionAsync(stoppingToken);
-                await Serve(pipe, stoppingToken);
+                await waiting.WaitForConnectionAsync(stoppingToken);
+                connected = waiting;
+                waiting = CreateInstance();
+                await Serve(connected, stoppingToken);
             }
             catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
             {
-                return;
+                break;
             }
             catch (Exception exception)
             {
                 Logger.LogWarning(exception, "A node control request on pipe {PipeName} failed.", PipeName);
+
+                if (connected is null)
+                {
+                    await waiting.DisposeAsync();
+                    waiting = CreateInstance();
+                }
+            }
+            finally
+            {
+                if (connected is not null)
+                {
+                    await connected.DisposeAsync();
+                }
             }
         }
+
+        await waiting.DisposeAsync();
+    }
+
+    private NamedPipeServerStream CreateInstance()
+    {
+        return new NamedPipeServerStream(
+            PipeName,
+            PipeDirection.InOut,
+            NamedPipeServerStream.MaxAllowedServerInstances,
+            PipeTransmissionMode.Byte,
+            PipeOptions.Asynchronous);
     }
 
     private async Task Serve(NamedPipeServerStream pipe, CancellationToken ct)
