@@ -31,7 +31,7 @@ public sealed class WorkerJobTests
             Assert.Equal(payload, result.RootElement.GetProperty("payload").GetString());
 
             var log = Assert.Single(Directory.GetFiles(worker.JobLogsPath, $"*{job.Uuid:N}.log"));
-            Assert.Contains("Job completed.", File.ReadAllText(log));
+            Assert.Contains($"Job {job.Uuid} of type {jobType} leased", File.ReadAllText(log));
         }
     }
 
