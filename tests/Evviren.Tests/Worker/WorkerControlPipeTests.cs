@@ -13,7 +13,7 @@ namespace Evviren.Tests.Worker;
 public sealed class WorkerControlPipeTests
 {
     [Fact]
-    public async Task PipeAnswersPingStatusAndUnknownCommandsAndShutdownEndsTheWorker()
+    public async Task Pipe_answers_ping_status_and_unknown_commands_and_shutdown_ends_the_worker()
     {
         await using var service = await ControlServiceHost.Start();
         var pipeName = "evviren-test-" + Guid.NewGuid().ToString("N")[..8];

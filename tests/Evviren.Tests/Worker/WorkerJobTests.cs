@@ -15,7 +15,7 @@ public sealed class WorkerJobTests
         Environment.GetEnvironmentVariable("EVVIREN_TEST_PG") ?? "Host=127.0.0.1;Port=55432;Username=postgres;Database=postgres";
 
     [Fact]
-    public async Task PingJobsCompleteWithTheirPayloadAndLeaveAJobLog()
+    public async Task Ping_jobs_complete_with_their_payload_and_leave_a_job_log()
     {
         await using var service = await ControlServiceHost.Start();
         using var worker = WorkerProcess.Start(service.BaseUrl, service.ApiKey);
@@ -36,7 +36,7 @@ public sealed class WorkerJobTests
     }
 
     [Fact]
-    public async Task WorkOfATypeNoHandlerAcceptsFailsNamingTheType()
+    public async Task Work_of_a_type_no_handler_accepts_fails_naming_the_type()
     {
         await using var service = await ControlServiceHost.Start();
         using var worker = WorkerProcess.Start(service.BaseUrl, service.ApiKey);
@@ -51,7 +51,7 @@ public sealed class WorkerJobTests
     }
 
     [Fact]
-    public async Task AJobThatOutlivesItsLeaseHasItRenewed()
+    public async Task A_job_that_outlives_its_lease_has_it_renewed()
     {
         await using var service = await ControlServiceHost.Start(leaseSeconds: 2);
         using var worker = WorkerProcess.Start(service.BaseUrl, service.ApiKey, new
@@ -72,7 +72,7 @@ public sealed class WorkerJobTests
     }
 
     [Fact]
-    public async Task AConfigWithoutApiKeyStopsStartUp()
+    public async Task A_config_without_ApiKey_stops_start_up()
     {
         using var worker = WorkerProcess.Start("http://127.0.0.1:9", apiKey: null);
 

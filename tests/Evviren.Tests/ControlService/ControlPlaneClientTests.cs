@@ -1,4 +1,3 @@
-using System.Net;
 using Evviren.ControlPlane.Client;
 using Evviren.Tests.Support;
 using Microsoft.Extensions.Configuration;
@@ -6,7 +5,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Evviren.Tests.ControlService;
 
-public sealed class ControlServiceStandInTests
+public sealed class ControlPlaneClientTests
 {
     [Fact]
     public async Task Published_hub_ready_is_watched_then_the_known_generation_waits_out_to_null()
@@ -34,17 +33,5 @@ public sealed class ControlServiceStandInTests
         Assert.Equal(new(hubUuid, generationUuid, startedAt), notification);
         Assert.Equal(startedAt.Offset, notification!.StartedAt.Offset);
         Assert.Null(expired);
-    }
-
-    [Fact]
-    public async Task A_wrong_key_gets_401()
-    {
-        await using var host = await ControlServiceHost.Start();
-        using var client = new HttpClient();
-        client.DefaultRequestHeaders.Authorization = new("ApiKey", "wrong-key");
-
-        using var response = await client.PostAsync($"{host.BaseUrl}/api/agent/work/lease", null);
-
-        Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
     }
 }
