@@ -68,6 +68,38 @@ public sealed class NodeRuntimeRuleTests : IDisposable
     }
 
     [Fact]
+    public async Task Stop_asks_the_worker_to_shut_down_over_its_control_pipe()
+    {
+        var pipeName = NodeControlPipeNames.ForInstallation(Layout.RootPath, Layout.InstallationId);
+        var configPath = Path.Combine(Layout.DataPath, "agent.config.json");
+        Directory.CreateDirectory(Layout.DataPath);
+        File.WriteAllText(configPath, JsonSerializer.Serialize(new
+        {
+            Agent = new { ApiBaseUrl = "http://127.0.0.1:9", ApiKey = "k" },
+            node = new { installationId = Layout.InstallationId, pipeName }
+        }));
+        var manifest = Manifest("", RestartPolicy.OnFailure);
+        manifest = manifest with
+        {
+            Process = manifest.Process! with
+            {
+                ExecutablePath = Path.Combine(AppContext.BaseDirectory, "Evviren.Agent.Worker"),
+                Arguments = ["--config", configPath],
+                Control = new ManagedProcessControlDefinition { PipeName = pipeName, ShutdownTimeout = TimeSpan.FromSeconds(30) }
+            }
+        };
+        var stdoutPath = Path.Combine(Layout.LogsPath, "process.stdout.log");
+
+        await Supervisor.Start(Layout, manifest, CancellationToken.None);
+        await WaitFor(() => File.ReadAllText(stdoutPath).Contains(pipeName));
+        var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+        await Supervisor.Stop(Layout, manifest, CancellationToken.None);
+
+        Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(10), $"Stop took {stopwatch.Elapsed}.");
+        await WaitFor(() => File.ReadAllText(stdoutPath).Contains("Shutdown requested on pipe"));
+    }
+
+    [Fact]
     public async Task A_package_with_another_protocol_is_refused_before_it_runs()
     {
         var package = Path.Combine(Root, "old-protocol.zip");
@@ -122,6 +154,16 @@ public sealed class NodeRuntimeRuleTests : IDisposable
                 RestartPolicy = policy
             }
         };
+    }
+
+    private static async Task WaitFor(Func<bool> condition)
+    {
+        for (var i = 0; i < 100 && !condition(); i++)
+        {
+            await Task.Delay(100);
+        }
+
+        Assert.True(condition());
     }
 
     private ManagedProcessRuntimeState ReadState()
