@@ -55,25 +55,17 @@ public sealed class ExecuteSqlJobHandler : IAgentJobHandler
         ExecuteSqlStatementPayload statement,
         CancellationToken ct)
     {
-        SqlExecutionResult result;
-        try
-        {
-            result = await Executor.Execute(
-                payload.ServerType,
-                payload.ConnectionName,
-                statement.Sql,
-                statement.ResultMode,
-                null,
-                statement.CommandTimeoutSeconds,
-                ct);
-        }
-        catch (ExecuteSqlFailedException exception)
-        {
-            SqlChunkLoop.WriteLog(context.JobLog, statement.Name, exception.LogText);
-            throw;
-        }
-
-        SqlChunkLoop.WriteLog(context.JobLog, statement.Name, result.LogText);
+        var result = await SqlChunkLoop.ExecuteLogged(
+            Executor,
+            statement.Name,
+            payload.ServerType,
+            payload.ConnectionName,
+            statement.Sql,
+            statement.ResultMode,
+            null,
+            statement.CommandTimeoutSeconds,
+            context.JobLog,
+            ct);
         var (contentType, extension) = statement.ResultMode switch
         {
             ExecuteSqlResultMode.TextAttachment => (TextContentType, ".txt"),

@@ -67,26 +67,48 @@ public static class SqlChunkLoop
         AgentJobLog jobLog,
         CancellationToken ct)
     {
+        var result = await ExecuteLogged(
+            executor,
+            options.Name,
+            options.ServerType,
+            options.ConnectionName,
+            options.Sql,
+            ExecuteSqlResultMode.IterativeJson,
+            parameters,
+            options.CommandTimeoutSeconds,
+            jobLog,
+            ct);
+        return result.Text;
+    }
+
+    /// <summary>
+    /// Runs a statement once and writes its SQL log text to the job log, also when it fails.
+    /// </summary>
+    public static async Task<SqlExecutionResult> ExecuteLogged(
+        ISqlCommandExecutor executor,
+        string name,
+        ExecuteSqlServerType serverType,
+        string? connectionName,
+        string sql,
+        ExecuteSqlResultMode resultMode,
+        IReadOnlyDictionary<string, object?>? parameters,
+        int? commandTimeoutSeconds,
+        AgentJobLog jobLog,
+        CancellationToken ct)
+    {
         SqlExecutionResult result;
         try
         {
-            result = await executor.Execute(
-                options.ServerType,
-                options.ConnectionName,
-                options.Sql,
-                ExecuteSqlResultMode.IterativeJson,
-                parameters,
-                options.CommandTimeoutSeconds,
-                ct);
+            result = await executor.Execute(serverType, connectionName, sql, resultMode, parameters, commandTimeoutSeconds, ct);
         }
         catch (ExecuteSqlFailedException exception)
         {
-            WriteLog(jobLog, options.Name, exception.LogText);
+            WriteLog(jobLog, name, exception.LogText);
             throw;
         }
 
-        WriteLog(jobLog, options.Name, result.LogText);
-        return result.Text;
+        WriteLog(jobLog, name, result.LogText);
+        return result;
     }
 
     /// <summary>
