@@ -53,8 +53,11 @@ public sealed class NodeProgramsTests : IDisposable
 
         var failed = await RunCli("execute", "test1", "--payload", wrongSha, "--wait");
         Assert.Equal(1, failed.ExitCode);
-        Assert.Contains("Package SHA256 mismatch", failed.Output);
-        Assert.Single(Directory.GetFiles(Path.Combine(Root, "queue", "failed"), "*.json"));
+        // The order reaches the failed folder before its error file, so the CLI may print no error.
+        var failedFolder = Path.Combine(Root, "queue", "failed");
+        Assert.Single(Directory.GetFiles(failedFolder, "*.json"));
+        await WaitFor(() => Directory.GetFiles(failedFolder, "*.error.txt").Length == 1);
+        Assert.Contains("Package SHA256 mismatch", File.ReadAllText(Directory.GetFiles(failedFolder, "*.error.txt")[0]));
     }
 
     private ProcessStartInfo CreateStartInfo(string program, params string[] arguments)
