@@ -57,7 +57,8 @@ public sealed class NodeQueueService : BackgroundService
 
         while (!stoppingToken.IsCancellationRequested)
         {
-            foreach (var pendingPath in QueueFileStore.GetPendingFiles())
+            // Once stopping, files not yet taken stay pending for the next start.
+            foreach (var pendingPath in QueueFileStore.GetPendingFiles().TakeWhile(_ => !stoppingToken.IsCancellationRequested))
             {
                 await ProcessFile(pendingPath, stoppingToken);
             }

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 
 namespace Evviren.Tests.Node;
@@ -10,13 +12,11 @@ namespace Evviren.Tests.Node;
 public sealed class NodeProgramsTests : IDisposable
 {
     private readonly string Root = Directory.CreateTempSubdirectory("evviren-node-").FullName;
-    private readonly Process Service;
+    private Process Service;
 
     public NodeProgramsTests()
     {
-        Service = Process.Start(CreateStartInfo("Evviren.Node.Service"))!;
-        Service.BeginOutputReadLine();
-        Service.BeginErrorReadLine();
+        Service = StartService();
     }
 
     [Fact]
@@ -60,6 +60,49 @@ public sealed class NodeProgramsTests : IDisposable
         Assert.Contains("Package SHA256 mismatch", File.ReadAllText(Directory.GetFiles(failedFolder, "*.error.txt")[0]));
     }
 
+    [Fact]
+    public async Task Orders_not_yet_taken_stay_pending_when_the_service_stops_and_run_at_its_next_start()
+    {
+        // A package server that takes the connection and never answers keeps the first order in flight.
+        var silentServer = new TcpListener(IPAddress.Loopback, 0);
+        silentServer.Start();
+        var nodePackage = NodeTestPackages.CreateAgentNodePackage(Root);
+        var component = NodeTestPackages.CreateComponent(Root, "sleep 600");
+        var install = NodeTestPackages.Payload("install", nodePackage, component);
+        var hangingUrl = $"http://127.0.0.1:{((IPEndPoint)silentServer.LocalEndpoint).Port}/evviren.agent.node.zip";
+        var hanging = WritePayload("hanging.json", install.Replace(new Uri(nodePackage).AbsoluteUri, hangingUrl));
+        var queue = Path.Combine(Root, "queue");
+
+        // Held while the three orders are queued, so that one pass sees them all.
+        Signal("STOP");
+        Assert.Equal(0, (await RunCli("execute", "test2", "--payload", hanging)).ExitCode);
+        Assert.Equal(0, (await RunCli("execute", "test1", "--payload", WritePayload("install.json", install))).ExitCode);
+        Assert.Equal(0, (await RunCli("stop", "test1")).ExitCode);
+        Signal("CONT");
+        await WaitFor(() => Directory.GetFiles(Path.Combine(queue, "processing"), "*test2*.json").Length == 1);
+
+        Signal("TERM");
+        await Service.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
+        silentServer.Stop();
+        Assert.Single(Directory.GetFiles(Path.Combine(queue, "failed"), "*test2*.json"));
+        Assert.Equal(2, Directory.GetFiles(Path.Combine(queue, "pending"), "*test1*.json").Length);
+
+        Service.Dispose();
+        Service = StartService();
+        await WaitFor(() => Directory.GetFiles(Path.Combine(queue, "done"), "*test1*.json").Length == 2);
+        Assert.Matches(@"State:\s+stopped", (await RunCli("status", "test1")).Output);
+    }
+
+    private void Signal(string name) => Process.Start("kill", [$"-{name}", Service.Id.ToString()])!.WaitForExit();
+
+    private Process StartService()
+    {
+        var service = Process.Start(CreateStartInfo("Evviren.Node.Service"))!;
+        service.BeginOutputReadLine();
+        service.BeginErrorReadLine();
+        return service;
+    }
+
     private ProcessStartInfo CreateStartInfo(string program, params string[] arguments)
     {
         var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, program))
@@ -96,7 +139,7 @@ public sealed class NodeProgramsTests : IDisposable
 
     private static async Task WaitFor(Func<bool> condition)
     {
-        for (var i = 0; i < 50 && !condition(); i++)
+        for (var i = 0; i < 300 && !condition(); i++)
         {
             await Task.Delay(100);
         }
