@@ -6,15 +6,14 @@ using Evviren.Contracts.ControlPlane.Hubs;
 namespace Evviren.ControlService;
 
 /// <summary>
-/// The stand-in's whole state in memory: queued work and its leases, attachments, media by sha256
-/// and each hub's ready generation. One lock guards it all.
+/// The stand-in's whole state in memory: queued work and its leases, attachments and each hub's
+/// ready generation. One lock guards it all.
 /// </summary>
 internal sealed class ControlServiceStore
 {
     private readonly object Gate = new();
     private readonly List<StubWorkItem> Work = [];
     private readonly Dictionary<Guid, StubAttachment> Attachments = [];
-    private readonly Dictionary<string, StubAttachment> MediaBySha256 = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<Guid, HubReadyNotification> HubReady = [];
     private TaskCompletionSource HubPublished = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private readonly TimeSpan LeaseLength;
@@ -46,16 +45,16 @@ internal sealed class ControlServiceStore
     }
 
     /// <summary>
-    /// Leases the oldest leasable item of the wanted kinds with a new lease uuid and token, or
+    /// Leases the oldest leasable job or transient command with a new lease uuid and token, or
     /// gives null when there is none.
     /// </summary>
-    public LeaseAgentWorkResponse? Lease(bool jobs, bool commands)
+    public LeaseAgentWorkResponse? Lease()
     {
         var now = DateTimeOffset.UtcNow;
 
         lock (Gate)
         {
-            var item = Work.FirstOrDefault(w => (w.IsJob ? jobs : commands) && w.CanLease(now));
+            var item = Work.FirstOrDefault(w => w.CanLease(now));
 
             if (item is null)
             {
@@ -113,45 +112,19 @@ internal sealed class ControlServiceStore
     }
 
     /// <summary>
-    /// Keeps the bytes as an attachment of the job (when given) and returns it.
+    /// Keeps the bytes as an attachment of the job and returns it.
     /// </summary>
-    public StubAttachment AddAttachment(StubWorkItem? job, string role, string fileName, string contentType, byte[] content)
+    public StubAttachment AddAttachment(StubWorkItem job, string role, string fileName, string contentType, byte[] content)
     {
         var attachment = new StubAttachment(Guid.NewGuid(), role, fileName, contentType, content);
 
         lock (Gate)
         {
             Attachments[attachment.Id] = attachment;
-            job?.Attachments.Add(attachment);
+            job.Attachments.Add(attachment);
         }
 
         return attachment;
-    }
-
-    /// <summary>
-    /// Keeps media under its sha256 unless that hash is already held; Created says which.
-    /// </summary>
-    public (StubAttachment Media, bool Created) AddMedia(string sha256, string fileName, string contentType, byte[] content)
-    {
-        lock (Gate)
-        {
-            if (MediaBySha256.TryGetValue(sha256, out var held))
-            {
-                return (held, false);
-            }
-
-            var media = AddAttachment(null, "Media", fileName, contentType, content);
-            MediaBySha256[sha256] = media;
-            return (media, true);
-        }
-    }
-
-    public StubAttachment? FindMedia(string sha256)
-    {
-        lock (Gate)
-        {
-            return MediaBySha256.GetValueOrDefault(sha256);
-        }
     }
 
     public StubAttachment? FindAttachment(Guid id)

@@ -7,7 +7,6 @@
 using Evviren.Contracts.Agent.Jobs.Attachments;
 using Evviren.Contracts.Agent.Jobs.Leasing;
 using Evviren.Contracts.Agent.Jobs.Observations;
-using Evviren.Contracts.Agent.Media;
 using Evviren.Contracts.Agent.TransientCommands;
 using Evviren.Contracts.Agent.Work;
 using Evviren.Contracts.ControlPlane.Hubs;
@@ -38,9 +37,7 @@ app.Use(async (context, next) =>
     await next(context);
 });
 
-app.MapPost("api/agent/work/lease", () => Leased(store.Lease(jobs: true, commands: true), lease => lease));
-app.MapPost("api/agent/jobs/lease", () => Leased(store.Lease(jobs: true, commands: false), lease => lease.Job));
-app.MapPost("api/agent/transient/commands/lease", () => Leased(store.Lease(jobs: false, commands: true), lease => lease.TransientCommand));
+app.MapPost("api/agent/work/lease", () => Leased(store.Lease()));
 
 app.MapPost("api/agent/leases/{leaseUuid:guid}/renew", (Guid leaseUuid, RenewJobLeaseRequest request) =>
     store.OnJobLease(leaseUuid, request.LeaseToken, job => Results.Ok(new RenewJobLeaseResponse(store.Renew(job)))));
@@ -82,38 +79,6 @@ app.MapPost("api/agent/transient/commands/{commandUuid:guid}/complete", (Guid co
 app.MapPost("api/agent/transient/commands/{commandUuid:guid}/fail", (Guid commandUuid, FailTransientCommandRequest request) =>
     store.OnCommandLease(commandUuid, request.CommandToken, command => Ended(command, StubWorkState.Failed, null, request.ErrorCode, request.ErrorMessage)));
 
-app.MapPost("api/agent/media/sha256/lookup", (LookupAgentMediaBySha256Request request, HttpRequest http) =>
-{
-    var items = new List<LookupAgentMediaBySha256Item>();
-
-    foreach (var hash in request.Hashes ?? [])
-    {
-        if (store.FindMedia(hash) is { } media)
-        {
-            items.Add(new LookupAgentMediaBySha256Item(hash, media.Id, media.ContentType, media.Content.LongLength, $"media/{hash}", PublicUrl(http, media)));
-        }
-    }
-
-    return Results.Ok(new LookupAgentMediaBySha256Response(items));
-});
-
-app.MapPost("api/agent/media", async (HttpRequest http) =>
-{
-    var form = await http.ReadFormAsync();
-
-    if (form.Files.GetFile("File") is not { } file || string.IsNullOrWhiteSpace(form["Sha256"]))
-    {
-        return Results.BadRequest("Missing multipart field Sha256 or File.");
-    }
-
-    var sha256 = form["Sha256"].ToString();
-    var contentType = form.TryGetValue("ContentType", out var given) ? given.ToString() : file.ContentType;
-    var (media, created) = store.AddMedia(sha256, file.FileName, contentType, await ReadAll(file));
-
-    return Results.Ok(new UploadAgentMediaResponse(
-        media.Id, sha256, media.ContentType, media.Content.LongLength, $"media/{sha256}", PublicUrl(http, media), created));
-});
-
 app.MapPost("api/v1/hubs/{hubUuid:guid}/ready", (Guid hubUuid, PublishHubReadyRequest request) =>
 {
     var notification = new HubReadyNotification(hubUuid, request.GenerationUuid, request.StartedAt);
@@ -153,7 +118,7 @@ Guid Queued(bool isJob, QueueWorkRequest request)
     return uuid;
 }
 
-IResult Leased(LeaseAgentWorkResponse? lease, Func<LeaseAgentWorkResponse, object?> body)
+IResult Leased(LeaseAgentWorkResponse? lease)
 {
     if (lease is null)
     {
@@ -161,7 +126,7 @@ IResult Leased(LeaseAgentWorkResponse? lease, Func<LeaseAgentWorkResponse, objec
     }
 
     log.LogInformation("Leased {Work}", (object?)lease.Job ?? lease.TransientCommand);
-    return Results.Ok(body(lease));
+    return Results.Ok(lease);
 }
 
 IResult Ended(StubWorkItem item, StubWorkState state, string? resultJson, string? errorCode, string? errorMessage)
@@ -180,6 +145,3 @@ static async Task<byte[]> ReadAll(IFormFile file)
     await file.CopyToAsync(buffer);
     return buffer.ToArray();
 }
-
-static string PublicUrl(HttpRequest http, StubAttachment media) =>
-    $"{http.Scheme}://{http.Host}/stub/attachments/{media.Id}";

@@ -1,7 +1,7 @@
 namespace Evviren.ControlService;
 
 /// <summary>
-/// Bytes uploaded as a job attachment or as media, kept in memory.
+/// Bytes uploaded as a job attachment, kept in memory.
 /// </summary>
 internal sealed record StubAttachment(
     Guid Id,
