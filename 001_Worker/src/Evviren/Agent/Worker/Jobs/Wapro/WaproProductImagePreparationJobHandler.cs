@@ -56,7 +56,6 @@ public sealed class WaproProductImagePreparationJobHandler : IAgentJobHandler
         var rowsRead = 0;
         var metrics = new Dictionary<string, long>();
         JsonElement? lastMetadata = null;
-        var progress = Snapshot("Prepare", "Source indexed.", 0, sourceIndex, metrics);
         var iterationCount = await SqlChunkLoop.Run<ExecuteSqlIterationEnvelope>(
             Executor,
             loopOptions,
@@ -67,7 +66,7 @@ public sealed class WaproProductImagePreparationJobHandler : IAgentJobHandler
                 rowsRead += envelope.ProcessedCount;
                 AddMetrics(metrics, envelope.Summary);
                 lastMetadata = envelope.Metadata;
-                progress = Snapshot("Prepare", $"Chunk {chunkIndex + 1} prepared.", rowsRead, sourceIndex, metrics);
+                var progress = Snapshot("Prepare", $"Chunk {chunkIndex + 1} prepared.", rowsRead, sourceIndex, metrics);
                 await context.Observations.Report(
                     [
                         new ReportProcessObservationItem(
