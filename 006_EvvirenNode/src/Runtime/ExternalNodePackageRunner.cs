@@ -56,7 +56,7 @@ public sealed class ExternalNodePackageRunner
         var packagePath = await PackageResolver.ResolveToLocalFile(request.Package, ct);
         var package = await PackageReader.Read(packagePath, request.Package.Sha256, ct);
 
-        if (!string.Equals(package.Descriptor.Protocol, NodePackageProtocol.Version, StringComparison.Ordinal))
+        if (!string.Equals(package.Descriptor.Protocol, NodePackageProtocol.Version, StringComparison.OrdinalIgnoreCase))
         {
             throw new InvalidOperationException(
                 $"Unsupported node package protocol '{package.Descriptor.Protocol}' in package {package.Descriptor.PackageId} ({packagePath}). Expected: {NodePackageProtocol.Version}");
