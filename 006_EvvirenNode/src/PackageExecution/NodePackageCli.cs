@@ -64,7 +64,8 @@ public static class NodePackageCli
                     ErrorMessage = exception.ToString()
                 };
 
-                await WriteJson(resultPath, errorResult, ct);
+                // Not ct: when it was cancelled, the failure must still reach the result file.
+                await WriteJson(resultPath, errorResult, CancellationToken.None);
             }
 
             Console.Error.WriteLine(exception);

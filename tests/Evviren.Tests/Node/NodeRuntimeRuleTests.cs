@@ -1,7 +1,9 @@
 using System.Text.Json;
+using Evviren.Agent.Node.Commands;
 using Evviren.Node.Abstractions.Installations;
 using Evviren.Node.Configuration;
 using Evviren.Node.Contracts;
+using Evviren.Node.PackageExecution;
 using Evviren.Node.Packages;
 using Evviren.Node.Queue;
 using Evviren.Node.Runtime;
@@ -120,6 +122,24 @@ public sealed class NodeRuntimeRuleTests : IDisposable
 
         Assert.Contains("evviren.node-package.v0", error.Message);
         Assert.False(File.Exists(Path.Combine(Root, "ran")));
+    }
+
+    [Fact]
+    public async Task A_cancelled_package_run_still_writes_its_failure_result()
+    {
+        var requestPath = Path.Combine(Root, "request.json");
+        var resultPath = Path.Combine(Root, "result.json");
+        File.WriteAllText(requestPath, """{"protocol":"evviren.node-package.v1","command":"install"}""");
+
+        var exitCode = await NodePackageCli.Run(
+            ["node", "install", "--request", requestPath, "--result", resultPath],
+            new AgentNodePackageCommandHandler(),
+            new CancellationToken(canceled: true));
+
+        Assert.Equal(1, exitCode);
+        var result = JsonSerializer.Deserialize<NodePackageResult>(File.ReadAllText(resultPath), Evviren.Node.Serialization.SerializerOptions.Default)!;
+        Assert.False(result.Success);
+        Assert.Contains("TaskCanceledException", result.ErrorMessage);
     }
 
     /// <summary>
