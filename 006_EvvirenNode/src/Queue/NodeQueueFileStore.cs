@@ -100,16 +100,15 @@ public sealed class NodeQueueFileStore
     }
 
     /// <summary>
-    /// The error file is written beside the processing file first, then moved after the order so
-    /// both share one base name in the failed folder.
+    /// The error file is written beside the processing file first, then moved ahead of the order
+    /// so both share one base name in the failed folder and a waiter that sees the order finds
+    /// its error.
     /// </summary>
     public void MoveToFailed(string processingFilePath, Exception exception)
     {
         var errorPath = processingFilePath + ".error.txt";
 
         File.WriteAllText(errorPath, exception.ToString());
-
-        MoveFinal(processingFilePath, PathProvider.FailedQueuePath, "failed");
 
         if (File.Exists(errorPath))
         {
@@ -125,6 +124,8 @@ public sealed class NodeQueueFileStore
 
             File.Move(errorPath, targetErrorPath);
         }
+
+        MoveFinal(processingFilePath, PathProvider.FailedQueuePath, "failed");
     }
 
     private void MoveFinal(string processingFilePath, string targetDirectory, string state)
