@@ -351,9 +351,12 @@ public sealed class NodeCli
         try
         {
             // GetProcessById throws when no process has that PID, which is the signal that the
-            // saved runtime state is stale; the catch then reports no process. Any live process
-            // with the same PID is accepted, since nothing else is checked.
+            // saved runtime state is stale; the catch then reports no process. A live process that
+            // started after the saved start time took over a freed PID and is not this instance.
             using var process = System.Diagnostics.Process.GetProcessById(state.SystemProcessId);
+            var startedAtUtc = TryGetStartedAtUtc(process);
+            if (startedAtUtc > state.StartedAtUtc)
+                return null;
 
             return new DiscoveredManagedProcess
             {
@@ -361,7 +364,7 @@ public sealed class NodeCli
                 ReleaseId = manifest?.ReleaseId ?? string.Empty,
                 SystemProcessId = state.SystemProcessId,
                 ExecutablePath = state.ExecutablePath,
-                StartedAtUtc = TryGetStartedAtUtc(process) ?? state.StartedAtUtc
+                StartedAtUtc = startedAtUtc ?? state.StartedAtUtc
             };
         }
         catch

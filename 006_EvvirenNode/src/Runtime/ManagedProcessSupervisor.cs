@@ -201,7 +201,7 @@ public sealed class ManagedProcessSupervisor
     /// <summary>
     /// A process counts as running when this supervisor started it and it has not exited, when
     /// discovery finds one in the installation's release folders, or when the PID saved in
-    /// runtime/process.json is alive.
+    /// runtime/process.json is alive and its process started no later than the saved start time.
     /// </summary>
     private int? FindRunningProcessId(NodeInstallationLayout layout)
     {
@@ -231,7 +231,8 @@ public sealed class ManagedProcessSupervisor
             }
 
             using var process = Process.GetProcessById(state.SystemProcessId);
-            return process.HasExited ? null : process.Id;
+            // A process that started after the saved start time took over a freed PID.
+            return process.HasExited || process.StartTime.ToUniversalTime() > state.StartedAtUtc ? null : process.Id;
         }
         catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or JsonException)
         {
