@@ -69,8 +69,7 @@ public sealed class AgentApiClient
 
         response.EnsureSuccessStatusCode();
         // Can still be null if the body deserializes to null, so callers must check even on 200.
-        LeaseAgentWorkResponse? lease = await response.Content.ReadFromJsonAsync<LeaseAgentWorkResponse>(JsonOptions, ct);
-        return lease;
+        return await response.Content.ReadFromJsonAsync<LeaseAgentWorkResponse>(JsonOptions, ct);
     }
 
     public async Task<LeaseJobResponse?> LeaseJob(CancellationToken ct)
@@ -82,8 +81,7 @@ public sealed class AgentApiClient
         }
 
         response.EnsureSuccessStatusCode();
-        LeaseJobResponse? lease = await response.Content.ReadFromJsonAsync<LeaseJobResponse>(JsonOptions, ct);
-        return lease;
+        return await response.Content.ReadFromJsonAsync<LeaseJobResponse>(JsonOptions, ct);
     }
 
     /// <summary>
@@ -94,9 +92,8 @@ public sealed class AgentApiClient
     {
         HttpResponseMessage response = await this.PostAsJson($"api/agent/leases/{leaseUuid}/renew", request, ct);
         response.EnsureSuccessStatusCode();
-        RenewJobLeaseResponse payload = await response.Content.ReadFromJsonAsync<RenewJobLeaseResponse>(JsonOptions, ct)
-                                        ?? throw new InvalidOperationException("Empty job lease renewal response.");
-        return payload;
+        return await response.Content.ReadFromJsonAsync<RenewJobLeaseResponse>(JsonOptions, ct)
+               ?? throw new InvalidOperationException("Empty job lease renewal response.");
     }
 
     public async Task Complete(Guid leaseUuid, CompleteJobLeaseRequest request, CancellationToken ct)
@@ -126,8 +123,7 @@ public sealed class AgentApiClient
         }
 
         response.EnsureSuccessStatusCode();
-        LeaseTransientCommandResponse? lease = await response.Content.ReadFromJsonAsync<LeaseTransientCommandResponse>(JsonOptions, ct);
-        return lease;
+        return await response.Content.ReadFromJsonAsync<LeaseTransientCommandResponse>(JsonOptions, ct);
     }
 
     public async Task CompleteTransientCommand(Guid commandUuid, CompleteTransientCommandRequest request, CancellationToken ct)
@@ -146,9 +142,8 @@ public sealed class AgentApiClient
     {
         HttpResponseMessage response = await this.PostAsJson("api/agent/media/sha256/lookup", new LookupAgentMediaBySha256Request(hashes), ct);
         response.EnsureSuccessStatusCode();
-        LookupAgentMediaBySha256Response payload = await response.Content.ReadFromJsonAsync<LookupAgentMediaBySha256Response>(JsonOptions, ct)
-                                                  ?? throw new InvalidOperationException("Empty agent media lookup response.");
-        return payload;
+        return await response.Content.ReadFromJsonAsync<LookupAgentMediaBySha256Response>(JsonOptions, ct)
+               ?? throw new InvalidOperationException("Empty agent media lookup response.");
     }
 
     public async Task<UploadAgentMediaResponse> UploadMedia(
@@ -199,9 +194,8 @@ public sealed class AgentApiClient
 
         HttpResponseMessage response = await this.HttpClient.PostAsync("api/agent/media", form, ct);
         response.EnsureSuccessStatusCode();
-        UploadAgentMediaResponse payload = await response.Content.ReadFromJsonAsync<UploadAgentMediaResponse>(JsonOptions, ct)
-                                          ?? throw new InvalidOperationException("Empty agent media upload response.");
-        return payload;
+        return await response.Content.ReadFromJsonAsync<UploadAgentMediaResponse>(JsonOptions, ct)
+               ?? throw new InvalidOperationException("Empty agent media upload response.");
     }
 
     public async Task<UploadJobAttachmentResponse> UploadAttachment(
@@ -224,9 +218,8 @@ public sealed class AgentApiClient
         response.EnsureSuccessStatusCode();
         // This read passes no JsonOptions, so it uses the default web settings, not the contract
         // options used elsewhere.
-        UploadJobAttachmentResponse payload = await response.Content.ReadFromJsonAsync<UploadJobAttachmentResponse>(ct)
-                                              ?? throw new InvalidOperationException("Empty attachment upload response.");
-        return payload;
+        return await response.Content.ReadFromJsonAsync<UploadJobAttachmentResponse>(ct)
+               ?? throw new InvalidOperationException("Empty attachment upload response.");
     }
 
     /// <summary>
@@ -235,7 +228,6 @@ public sealed class AgentApiClient
     /// </summary>
     private async Task<HttpResponseMessage> PostAsJson<T>(string url, T value, CancellationToken ct)
     {
-        HttpResponseMessage response = await this.HttpClient.PostAsJsonAsync(url, value, JsonOptions, ct);
-        return response;
+        return await this.HttpClient.PostAsJsonAsync(url, value, JsonOptions, ct);
     }
 }
