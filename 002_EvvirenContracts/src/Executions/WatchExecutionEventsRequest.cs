@@ -10,5 +10,5 @@ public sealed record WatchExecutionEventsRequest
     public required Guid ScopeUuid { get; init; }
     public long? AfterSequence { get; init; }
     public bool StopWhenTerminal { get; init; } = true;
-    public string DeliveryMode { get; init; } = "all";
+    public string DeliveryMode { get; init; } = ExecutionEventDeliveryModes.All;
 }

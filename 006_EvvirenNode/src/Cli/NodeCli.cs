@@ -39,9 +39,9 @@ public sealed class NodeCli
             return args[0].ToLowerInvariant() switch
             {
                 "execute" => await RunExecuteCommand(args.Skip(1).ToArray(), ct),
-                "start" => await RunInstanceCommand("start-instance", args.Skip(1).ToArray(), ct),
-                "stop" => await RunInstanceCommand("stop-instance", args.Skip(1).ToArray(), ct),
-                "restart" => await RunInstanceCommand("restart-instance", args.Skip(1).ToArray(), ct),
+                "start" => await RunInstanceCommand(NodeQueueOperations.StartInstance, args.Skip(1).ToArray(), ct),
+                "stop" => await RunInstanceCommand(NodeQueueOperations.StopInstance, args.Skip(1).ToArray(), ct),
+                "restart" => await RunInstanceCommand(NodeQueueOperations.RestartInstance, args.Skip(1).ToArray(), ct),
                 "status" => await RunStatusCommand(args.Skip(1).ToArray(), ct),
                 "list" or "ls" => await RunListCommand(args.Skip(1).ToArray(), ct),
                 "diagnose-process" => RunDiagnoseProcessCommand(args.Skip(1).ToArray()),
@@ -67,7 +67,7 @@ public sealed class NodeCli
 
         var item = new NodeQueueItem
         {
-            Operation = "execute-package",
+            Operation = NodeQueueOperations.ExecutePackage,
             InstallationId = installationId,
             Payload = payload
         };
@@ -132,7 +132,7 @@ public sealed class NodeCli
 
             // Likewise, stop is checked against the observed state, so a process that survived the
             // stop makes the command fail.
-            if (item.Operation == "stop-instance" && status.State == InstallationState.Running)
+            if (item.Operation == NodeQueueOperations.StopInstance && status.State == InstallationState.Running)
             {
                 Console.Error.WriteLine(
                     $"Command stop-instance completed, but instance is still running.");
@@ -262,8 +262,7 @@ public sealed class NodeCli
 
     private async Task<InstallationStatus> GetStatus(string installationId, IReadOnlyList<DiscoveredManagedProcess> discoveredProcesses, CancellationToken ct)
     {
-        var layout = LayoutProvider.GetLayout(installationId);
-        return await GetStatus(layout, discoveredProcesses, ct);
+        return await GetStatus(LayoutProvider.GetLayout(installationId), discoveredProcesses, ct);
     }
 
     private async Task<InstallationStatus> GetStatus(NodeInstallationLayout layout, IReadOnlyList<DiscoveredManagedProcess> discoveredProcesses, CancellationToken ct)
@@ -580,14 +579,14 @@ public sealed class NodeCli
     /// </summary>
     private static string GetCommandName(string operation) => operation switch
     {
-        "start-instance" => "start",
-        "stop-instance" => "stop",
-        "restart-instance" => "restart",
+        NodeQueueOperations.StartInstance => "start",
+        NodeQueueOperations.StopInstance => "stop",
+        NodeQueueOperations.RestartInstance => "restart",
         _ => operation
     };
 
     private static bool RequiresRunningState(string operation) =>
-        operation is "start-instance" or "restart-instance";
+        operation is NodeQueueOperations.StartInstance or NodeQueueOperations.RestartInstance;
 
     private static int ShowHelp()
     {

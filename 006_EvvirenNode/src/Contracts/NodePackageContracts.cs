@@ -9,7 +9,7 @@ public sealed record NodePackageRequest
     /// Both request and result default to the same protocol string, so a handler can reject
     /// messages whose version it does not recognize.
     /// </summary>
-    public string Protocol { get; init; } = "evviren.node-package.v1";
+    public string Protocol { get; init; } = NodePackageProtocol.Version;
 
     public required string Command { get; init; }
 
@@ -29,7 +29,7 @@ public sealed record NodePackageRequest
 
 public sealed record NodePackageResult
 {
-    public string Protocol { get; init; } = "evviren.node-package.v1";
+    public string Protocol { get; init; } = NodePackageProtocol.Version;
 
     public bool Success { get; init; }
 

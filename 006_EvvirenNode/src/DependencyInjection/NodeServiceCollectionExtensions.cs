@@ -22,7 +22,7 @@ public static class NodeServiceCollectionExtensions
         IHostEnvironment environment,
         NodeHostKind hostKind)
     {
-        services.Configure<NodeOptions>(configuration.GetSection("Node"));
+        services.Configure<NodeOptions>(configuration.GetSection(NodeOptions.DefaultSectionName));
         services.AddSingleton(new NodeHostContext
         {
             Kind = hostKind,

@@ -28,7 +28,7 @@ public static class NodePackageCli
 
             if (!string.Equals(
                     request.Protocol,
-                    "evviren.node-package.v1",
+                    NodePackageProtocol.Version,
                     StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidOperationException(

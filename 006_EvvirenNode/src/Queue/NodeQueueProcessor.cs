@@ -43,10 +43,10 @@ public sealed class NodeQueueProcessor
 
         return item.Operation switch
         {
-            "execute-package" => ExecutePackage(item, ct),
-            "start-instance" => StartInstance(item, ct),
-            "stop-instance" => StopInstance(item, ct),
-            "restart-instance" => RestartInstance(item, ct),
+            NodeQueueOperations.ExecutePackage => ExecutePackage(item, ct),
+            NodeQueueOperations.StartInstance => StartInstance(item, ct),
+            NodeQueueOperations.StopInstance => StopInstance(item, ct),
+            NodeQueueOperations.RestartInstance => RestartInstance(item, ct),
             _ => throw new InvalidOperationException(
                 $"Unsupported node queue operation: {item.Operation}")
         };

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Evviren.Node.Components;
 using Evviren.Node.Contracts;
 using Evviren.Node.Packages;
 using Evviren.Node.PackageExecution;
@@ -108,7 +109,7 @@ public sealed class AgentNodePackageCommandHandler
         // Update goes through here too, so both timestamps take the time of the current run.
         var manifest = new InstalledComponentManifest
         {
-            Kind            = "agent",
+            Kind            = NodeComponentKinds.Agent,
             Name            = request.InstallationId,
             PackageId       = package.Descriptor.PackageId,
             Version         = package.Descriptor.Version,
@@ -245,7 +246,7 @@ public sealed class AgentNodePackageCommandHandler
 
         if (!string.Equals(
                 package.Descriptor.ComponentKind,
-                "agent",
+                NodeComponentKinds.Agent,
                 StringComparison.OrdinalIgnoreCase
             ))
         {
@@ -469,7 +470,7 @@ public sealed class AgentNodePackageCommandHandler
 
     private static async Task WriteCurrentReleaseMarker(
         NodePackageRequest request,
-        Evviren.Node.Packages.NodePackage package,
+        NodePackage package,
         string releasePath,
         CancellationToken ct
     )

@@ -1,3 +1,5 @@
+using Evviren.Contracts.Processes.TestPingParallel;
+
 namespace Evviren.Agent.Worker.Jobs.TestPing;
 
 /// <summary>
@@ -12,9 +14,9 @@ public sealed class TestPingJobHandler : IAgentJobHandler
     /// </summary>
     private static readonly HashSet<string> SupportedJobTypes =
     [
-        "Test.Ping.A",
-        "Test.Ping.B",
-        "Test.Ping.Aggregate"
+        TestPingParallelJobTypes.PingA,
+        TestPingParallelJobTypes.PingB,
+        TestPingParallelJobTypes.Aggregate
     ];
 
     public bool CanHandle(string jobType)
