@@ -38,12 +38,12 @@ public static class NodeInstallationLayoutFactory
 
     public static NodeInstallationLayout FromConfigurationPath(string configurationPath)
     {
-        var versionPath = Path.GetDirectoryName(Path.GetFullPath(configurationPath))
+        var configurationDirectory = Path.GetDirectoryName(Path.GetFullPath(configurationPath))
             ?? throw new InvalidOperationException($"Cannot resolve configuration directory from path: {configurationPath}");
         // The configuration file is expected to sit one folder below the installation root, so the
         // root is the parent of its directory; a file directly in a drive root has no parent and
         // throws.
-        var installationRoot = Directory.GetParent(versionPath)?.FullName;
+        var installationRoot = Directory.GetParent(configurationDirectory)?.FullName;
 
         if (installationRoot is null)
         {
