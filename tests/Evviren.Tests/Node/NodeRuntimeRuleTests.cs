@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Evviren.Agent.Node.Commands;
 using Evviren.Node.Abstractions.Installations;
+using Evviren.Node.Components;
 using Evviren.Node.Configuration;
 using Evviren.Node.Contracts;
 using Evviren.Node.PackageExecution;
@@ -159,7 +160,7 @@ public sealed class NodeRuntimeRuleTests : IDisposable
 
         return new InstalledComponentManifest
         {
-            Kind = "agent",
+            Kind = NodeComponentKinds.Agent,
             Name = "rules",
             PackageId = "fake.agent",
             Version = "1.0.0",

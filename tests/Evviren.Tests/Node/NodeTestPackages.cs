@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
+using Evviren.Node.Contracts;
 
 namespace Evviren.Tests.Node;
 
@@ -39,7 +40,7 @@ public static class NodeTestPackages
         }
     }
 
-    public static string Descriptor(string packageId, string packageKind, string version, string entryPoint, string protocol = "evviren.node-package.v1")
+    public static string Descriptor(string packageId, string packageKind, string version, string entryPoint, string protocol = NodePackageProtocol.Version)
         => $$"""{"packageId":"{{packageId}}","packageKind":"{{packageKind}}","componentKind":"agent","version":"{{version}}","entryPoint":"{{entryPoint}}","protocol":"{{protocol}}"}""";
 
     /// <summary>

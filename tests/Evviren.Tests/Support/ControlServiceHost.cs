@@ -132,7 +132,7 @@ public sealed class ControlServiceHost : IAsyncDisposable, IDisposable
     public Task<StubWorkView> WaitForCommand(Guid commandUuid, TimeSpan timeout) => WaitForEnd(() => GetCommand(commandUuid), timeout);
 
     /// <summary>
-    /// Downloads an attachment or media by the id the stand-in listed or returned.
+    /// Downloads an attachment by the id the stand-in listed or returned.
     /// </summary>
     public Task<byte[]> DownloadAttachment(Guid id) => Client.GetByteArrayAsync($"stub/attachments/{id}");
 

@@ -1,5 +1,8 @@
 using System.Text.Json;
+using Evviren.Contracts.Processes.ExecuteSql;
+using Evviren.Contracts.Processes.TestPingParallel;
 using Evviren.ControlService;
+using Evviren.Tests.Sql;
 using Evviren.Tests.Support;
 
 namespace Evviren.Tests.Worker;
@@ -11,16 +14,13 @@ public sealed class WorkerJobTests
 {
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
 
-    private static readonly string PostgresConnectionString =
-        Environment.GetEnvironmentVariable("EVVIREN_TEST_PG") ?? "Host=127.0.0.1;Port=55432;Username=postgres;Database=postgres";
-
     [Fact]
     public async Task Ping_jobs_complete_with_their_payload_and_leave_a_job_log()
     {
         await using var service = await ControlServiceHost.Start();
         using var worker = WorkerProcess.Start(service.BaseUrl, service.ApiKey);
 
-        foreach (var jobType in new[] { "Test.Ping.A", "Test.Ping.B", "Test.Ping.Aggregate" })
+        foreach (var jobType in new[] { TestPingParallelJobTypes.PingA, TestPingParallelJobTypes.PingB, TestPingParallelJobTypes.Aggregate })
         {
             var payload = $$"""{"from":"{{jobType}}"}""";
             var job = await service.WaitForJob(await service.QueueJob(jobType, payload), Timeout);
@@ -59,12 +59,12 @@ public sealed class WorkerJobTests
             AgentSql = new
             {
                 DefaultConnectionName = "main",
-                Connections = new { main = new { ServerType = "Postgres", ConnectionString = PostgresConnectionString } }
+                Connections = new { main = new { ServerType = "Postgres", ConnectionString = PostgresTestSchema.ConnectionString } }
             }
         });
         var payload = """{"statements":[{"name":"slow","sql":"select pg_sleep(3)","resultMode":"InlineText"}]}""";
 
-        var job = await service.WaitForJob(await service.QueueJob("Sql.Postgres.Execute", payload), Timeout);
+        var job = await service.WaitForJob(await service.QueueJob(ExecuteSqlJobTypes.Postgres, payload), Timeout);
 
         Assert.True(job.State == StubWorkState.Completed, job.ErrorMessage);
         Assert.Equal(1, job.LeaseCount);
