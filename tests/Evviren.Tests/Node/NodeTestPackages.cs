@@ -7,7 +7,7 @@ namespace Evviren.Tests.Node;
 
 /// <summary>
 /// Builds package zips for node tests: a component package whose entry point is a shell script,
-/// and the agent node package (005) from its build output.
+/// and the agent node package (Evviren.Agent.Node) from its build output.
 /// </summary>
 public static class NodeTestPackages
 {
@@ -44,7 +44,7 @@ public static class NodeTestPackages
         => $$"""{"packageId":"{{packageId}}","packageKind":"{{packageKind}}","componentKind":"agent","version":"{{version}}","entryPoint":"{{entryPoint}}","protocol":"{{protocol}}"}""";
 
     /// <summary>
-    /// The agent node package: 005's build output for this configuration plus its
+    /// The agent node package: its build output for this configuration plus its
     /// evviren-package.json, as its publish output would hold them.
     /// </summary>
     public static string CreateAgentNodePackage(string directory)
@@ -56,10 +56,10 @@ public static class NodeTestPackages
                 ?? throw new InvalidOperationException($"No Evviren.slnx above {AppContext.BaseDirectory}");
         }
 
-        // The test output is <repo>/tests/Evviren.Tests/<bin>/<configuration>/<tfm>; 005's is the
+        // The test output is <repo>/tests/Evviren.Tests/<bin>/<configuration>/<tfm>; the package's is the
         // same tail below its project folder.
         var outputTail = Path.GetRelativePath(Path.Combine(repoRoot, "tests", "Evviren.Tests"), AppContext.BaseDirectory);
-        var projectPath = Path.Combine(repoRoot, "005_Commands", "src");
+        var projectPath = Path.Combine(repoRoot, "Evviren.Agent.Node", "src");
 
         var path = Path.Combine(directory, "evviren.agent.node.zip");
         ZipFile.CreateFromDirectory(Path.Combine(projectPath, outputTail), path);

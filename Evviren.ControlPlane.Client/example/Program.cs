@@ -1,7 +1,7 @@
 // Example of the control plane client: binds the ControlPlane settings (command line or
 // environment), publishes hub ready with a new generation, then watches with no known generation
 // (the notification comes back) and with that generation (null once the service's wait runs out).
-//   dotnet run --project 003_EvvirenControlPlaneClient/example -- --ControlPlane:Enabled true
+//   dotnet run --project Evviren.ControlPlane.Client/example -- --ControlPlane:Enabled true
 //     --ControlPlane:ApiBaseUrl http://127.0.0.1:5080 --ControlPlane:ApiKey dev-key
 //     --ControlPlane:HubUuid 3f2b8c1e-0d4a-4c36-9a57-1b2c3d4e5f60
 
